@@ -1,0 +1,11 @@
+namespace Ellemex.FileScannerLib
+{
+  public enum TagParserTaskType
+  {
+    FolderTagParser,
+    
+    TagUpgrade,
+
+    UserTagParser,
+  }
+}
