@@ -13,6 +13,7 @@ using Ellemex.Framework.SmmContracts.MediaLibrary;
 using Ellemex.Framework.Toolkit;
 using Ellemex.Library.Extensions;
 using Ellemex.MediaLibrary;
+using SmmComponents = Ellemex.MediaLibrary.SmmComponents;
 
 namespace Ellemex.FileScannerLib
 {
@@ -32,6 +33,24 @@ namespace Ellemex.FileScannerLib
         bool isMulticoreSupport;
         bool isVideo;
         public static event EventHandler<EventArgs> ThumbnailExtractionProgressChanged;
+
+        internal static readonly Func<Entities, long?, ThumbnailState, bool, IQueryable<ExtractionInfo>> ScanThumbnailQuery =
+            (entities, driveId, thumbnailState, isNamePlain) =>
+                from file in entities.File
+                where file.ThumbnailState == thumbnailState && (driveId == null || file.Folder.FKDrive == driveId)
+                select new ExtractionInfo
+                {
+                    File = file,
+                    DriveName = file.Folder.Drive.DriveName,
+                    FolderName = file.Folder.FolderName,
+                    FileName = file.FileName,
+                    Extension = file.Extension,
+                    Guid = file.Guid,
+                    MediaItemFolderId = file.Folder.MediaObjectFolderId,
+                    IsLocallyAvailable = isNamePlain,
+                    ModificationTime = file.FileModificationTime,
+                    ThumbnailState = file.ThumbnailState,
+                };
 
         public ThumbnailExtractionTask(LibraryAdapter libraryAdapter, IFileSystem fileSystem, int scanSize, bool isMulticoreSupport)
             : this(libraryAdapter, fileSystem, null, scanSize, isMulticoreSupport)

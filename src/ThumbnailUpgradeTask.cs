@@ -12,6 +12,7 @@ using Ellemex.Framework.SmmContracts;
 using Ellemex.Library;
 using Ellemex.Library.Extensions;
 using Ellemex.MediaLibrary;
+using SmmComponents = Ellemex.MediaLibrary.SmmComponents;
 
 namespace Ellemex.FileScannerLib
 {
@@ -24,6 +25,18 @@ namespace Ellemex.FileScannerLib
 
         readonly IGlobalThumbnailProvider thumbnailProvider;
         readonly QueryAdapter0<Entities, IQueryable<ExtractionInfo>> scanThumbnailQuery;
+
+        public ThumbnailUpgradeTask(LibraryAdapter libraryAdapter)
+            : base(TaskPriority.Lowest, libraryAdapter, null, null)
+        {
+            bool isNamePlain = LibraryAdapter.IsNamePlainInDatabase(libraryAdapter.SupportedFeatures);
+            thumbnailProvider = Framework.MediaLibrary.MediaLibrary.GlobalThumbnailProvider;
+            scanThumbnailQuery = new QueryAdapter0<Entities, IQueryable<ExtractionInfo>>(entities =>
+                new[] { ThumbnailState.BestMatchTooSmall, ThumbnailState.FileContained, ThumbnailState.GracenoteCoverArtAvailable, ThumbnailState.ScannedInternet }
+                    .SelectMany(state => ThumbnailExtractionTask.ScanThumbnailQuery(entities, null, state, isNamePlain)).AsQueryable());
+            itemsProcessed = new List<ExtractionInfo>(chunkSize);
+            activeSubTask = QueryFiles;
+        }
 
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
         protected override bool ProcessChunk()
@@ -52,7 +65,7 @@ namespace Ellemex.FileScannerLib
 
             var itemList = LibraryAdapter.Invoke(
                 mediaLibrary =>
-                scanThumbnailQuery(mediaLibrary.Entities).Take(chunkSize).ToList(), DispatcherPriority.Normal);
+                scanThumbnailQuery.Invoke(mediaLibrary.Entities).Take(chunkSize).ToList(), DispatcherPriority.Normal);
             if (itemList != null)
             {
                 itemEnumerator = itemList.GetEnumerator();

@@ -11,21 +11,8 @@ using Ellemex.Framework.MediaLibrary.FolderManagement;
 using Ellemex.Framework.MediaLibrary.Helper;
 using Ellemex.Framework.SmmBasics;
 using Ellemex.Framework.SmmContracts;
-using Ellemex.Framework.Utilities;
-using Ellemex.Library.Data;
 using Ellemex.Library.Extensions;
-using Ellemex.Media.Common;
-using Ellemex.Media.Common.Service;
 using Ellemex.MediaLibrary;
-using Ellemex.MetaDataProviderService;
-using Ellemex.MetaDataProviderService.Common;
-using Ellemex.MetaDataProviderService.Common.Parsers;
-using Ellemex.MetaDataProviderService.Common.Parsers.Audio;
-using Ellemex.MetaDataProviderService.Common.Parsers.Picture;
-using Ellemex.MetaDataProviderService.Common.Parsers.Video;
-using Ellemex.MetaDataProviderService.Common.Proxy;
-using Ellemex.MetaDataProviderService.Proxy;
-using Ellemex.MetaDataProviderService.Common.Parsers.PlayList;
 
 namespace Ellemex.FileScannerLib
 {

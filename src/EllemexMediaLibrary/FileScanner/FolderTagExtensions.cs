@@ -4,13 +4,11 @@ namespace Ellemex.FileScannerLib {
     using System.Linq;
     using System.Collections.Generic;
 
-    using Ellemex.FileScannerLib.Helpers;
     using Ellemex.Framework.MediaLibrary;
     using Ellemex.Framework.SmmBasics;
     using Ellemex.Framework.SmmContracts.MediaLibrary;
     using Ellemex.Library.Extensions;
     using Ellemex.MediaLibrary;
-    using Ellemex.MediaLibrary.Helpers;
 
     public static class FolderTagExtensions {
         public static ICollection<Task> ActiveTasks {

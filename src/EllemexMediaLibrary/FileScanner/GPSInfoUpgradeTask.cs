@@ -10,7 +10,7 @@ namespace Ellemex.FileScannerLib {
 	using Ellemex.Framework.SmmContracts;
 	using Ellemex.Framework.SmmContracts.MediaLibrary;
 	using Ellemex.MediaLibrary;
-    using Ellemex.MediaLibrary.Helpers;
+    using Helper = Ellemex.Framework.MediaLibrary.Helper;
 
     public class GPSInfoUpgradeTask : ScanningTask {
 		private Action activeSubTask;
@@ -21,7 +21,7 @@ namespace Ellemex.FileScannerLib {
 		private List<File> filesToProcess;
 
 		public GPSInfoUpgradeTask(LibraryAdapter libraryAdapter)
-			: base(TaskPriority.Lowest, libraryAdapter) {
+			: base(TaskPriority.Lowest, libraryAdapter, null, null) {
 			if (libraryAdapter == null) throw new ArgumentNullException("libraryAdapter");
 			activeSubTask = QueryFiles;
 		}

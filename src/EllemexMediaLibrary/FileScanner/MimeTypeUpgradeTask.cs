@@ -5,7 +5,7 @@ namespace Ellemex.FileScannerLib {
     using global::Ellemex.Framework.SmmContracts;
     using global::Ellemex.Framework.SmmContracts.MediaLibrary;
     using global::Ellemex.Framework.SmmBasics;
-    using global::Ellemex.MediaLibrary.Helpers;
+    using Helper = Ellemex.Framework.MediaLibrary.Helper;
     using global::Ellemex.MediaLibrary;
     using System.Diagnostics.CodeAnalysis;
     using System.Windows.Threading;
@@ -21,7 +21,7 @@ using Ellemex.Library.Extensions;
         private List<File> filesToProcess;
 
         public MimeTypeUpgradeTask(LibraryAdapter libraryAdapter)
-            : base(TaskPriority.Lowest, libraryAdapter) {
+            : base(TaskPriority.Lowest, libraryAdapter, null, null) {
             if(libraryAdapter == null) throw new ArgumentNullException("libraryAdapter");
             activeSubTask = QueryFiles;
         }

@@ -8,7 +8,6 @@ using System.Windows.Threading;
 using Ellemex.Framework.MediaLibrary;
 using Ellemex.Framework.MediaLibrary.Helper;
 using Ellemex.Framework.SmmBasics;
-using Ellemex.Framework.SmmContracts.FolderMetadata;
 using Ellemex.Framework.SmmContracts.MediaLibrary;
 using Ellemex.Library.Diagnostics;
 using Ellemex.Library.Extensions;

@@ -69,7 +69,7 @@ namespace Ellemex.FileScannerLib
             {
                 // The older Files mustbe Query-All, since we cannot make sure there didnt any Thumbnail
                 var query = from file in mediaLibrary.Entities.File.Expand(file => file.Folder.Drive)
-                            where file.ThumbnailState > ThumbnailState.Available || file.MediaType != videoMediaString
+                            where (file.ThumbnailState > ThumbnailState.Available || file.MediaType != videoMediaString) && file.ThumbnailState != ThumbnailState.Unavailable
                             select new { file, file.Folder, file.Folder.Drive };
 
                 return query.Take(queryChunkSize).ToList();

@@ -10,8 +10,6 @@ using Ellemex.Framework.MediaLibrary.Helper;
 using Ellemex.Framework.SmmBasics;
 using Ellemex.MediaLibrary.SmmComponents;
 using Ellemex.Framework.SmmContracts;
-using Ellemex.Kitty.FileScanner.Library;
-using Ellemex.KnowledgeBase;
 using Ellemex.Library.Extensions;
 using Ellemex.MediaLibrary;
 

@@ -92,7 +92,7 @@ namespace Ellemex.FileScannerLib
             {
                 if (allFilesToProcess == null)
                 {
-                    string[] mediaKindStrings = MediaKinds.Select((item) => (item.ToString())).ToArray();
+                    string[] mediaKindStrings = MediaKinds.Select((item) => (item.ToString().ToLowerInvariant())).ToArray();
                     
                     allFilesToProcess = 
                         mediaLibrary.Entities.File.Where((file) => (mediaKindStrings.Contains(file.MediaKindString) && file.IsHidden == false))

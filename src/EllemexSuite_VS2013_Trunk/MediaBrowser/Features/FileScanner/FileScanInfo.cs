@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using Ellemex.Framework.MediaLibrary;
-using Ellemex.Framework.MediaLibrary.Collections;
 using Ellemex.Framework.MediaLibrary.Helper;
 using Ellemex.Framework.SmmBasics;
 using Ellemex.Framework.SmmContracts;

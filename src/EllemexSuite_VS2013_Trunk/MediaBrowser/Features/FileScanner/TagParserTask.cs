@@ -26,6 +26,7 @@ namespace Ellemex.FileScannerLib
             : base(taskPriority, Ellemex.MediaLibrary.MediaLibraries.LocalLibrary, null, null)
         {
             this.ActiveStep = this.QueryForUnparsedFiles;
+            this.Completed += this.TaskCompleted;
         }        
 
         #endregion

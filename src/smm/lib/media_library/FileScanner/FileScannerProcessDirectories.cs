@@ -6,12 +6,9 @@ using System.Data.Objects;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Security;
-using Ellemex.Framework.MediaLibrary.WSA;
-using Ellemex.Framework.MediaLibrary.Wpd;
 using Ellemex.Framework.SmmBasics;
 using Ellemex.Framework.SmmContracts;
 using Ellemex.Framework.MediaLibrary;
-using Ellemex.Framework.MediaLibrary.Extensions;
 
 namespace Ellemex.FileScannerLib
 {
@@ -193,7 +190,7 @@ namespace Ellemex.FileScannerLib
             }
 
             var mediaPath = MediaPath.CreateFromWindowsPath(this.volumeDescriptor, folderName, true);
-            return MediaLibrary.ObjectIdPathMapper.GetObjectId(mediaPath);
+            return Framework.MediaLibrary.MediaLibrary.ObjectIdPathMapper.GetObjectId(mediaPath);
         }
 
         void MapLibraryFilesToPhysicalFiles(DirectoryScanInfo scannedDirectory, Dictionary<string, Framework.MediaLibrary.File> libraryFiles,
