@@ -198,10 +198,11 @@ namespace Ellemex.MediaLibrary.SmmComponents
                     }
                 }
             }
-            catch (ArgumentException ex)
+            catch (Exception ex) when (ex is ArgumentException || ex is OutOfMemoryException || ex is System.Runtime.InteropServices.ExternalException)
             {
                 // System.Drawing cannot decode the file
                 MHStackTrace.Instance.Trace(ex);
+                paths.ForEach(System.IO.File.Delete);
                 query.Course = GtnpCourse.WasNotCreatedExtractorFailed;
                 return false;
             }

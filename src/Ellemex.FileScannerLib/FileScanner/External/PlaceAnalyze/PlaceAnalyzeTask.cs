@@ -404,7 +404,7 @@ namespace Ellemex.FileScannerLib
             Stream serverResponseStream = null;
             try
             {
-                serverResponseStream = CopyStream(hwr.GetResponse().GetResponseStream());
+                using (WebResponse response = hwr.GetResponse()) serverResponseStream = CopyStream(response.GetResponseStream());
             }
             catch(Exception e)
             {
