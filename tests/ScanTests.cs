@@ -39,5 +39,75 @@ namespace Ellemex.FileScannerLib.Tests
                 Assert.Equal(sea.Guid, test.FileRow("sea.jpg").Guid);
             }
         }
+
+        [Fact]
+        public void ScanOfImagesLeavesTheSoundOut()
+        {
+            using (var test = new TestLibrary())
+            {
+                test.Picture("sea.jpg");
+                test.Bytes("song.wav", 3000);
+
+                test.Scan(false, MediaKind.Image);
+
+                Assert.Equal(new[] { "sea" }, test.Files().Select(file => file.FileName));
+            }
+        }
+
+        [Fact]
+        public void ScanAgainRemovesDeletedFilesAndFoldersAndTakesTheNewSize()
+        {
+            using (var test = new TestLibrary())
+            {
+                string sea = test.Picture("Holiday/sea.jpg", 40, 30);
+                test.Picture("Holiday/sky.jpg");
+                test.Picture("Holiday/Beach/sand.png");
+                test.Scan();
+                string guid = test.FileRow("sea.jpg").Guid;
+
+                System.IO.File.Delete(Path.Combine(test.Media, "Holiday/sky.jpg"));
+                Directory.Delete(Path.Combine(test.Media, "Holiday/Beach"), true);
+                test.Picture("Holiday/sea.jpg", 400, 300);
+                test.Run(new FileScannerTask(test.Library, test.Query(entities => entities.Drive.Single()), new Uri(test.Media + "/"), new LocalFileSystem(), test.Settings));
+
+                Assert.Equal(new[] { "sea.jpg" }, test.Files().Select(file => file.FileName + file.Extension));
+                Assert.Equal(new FileInfo(sea).Length, test.FileRow("sea.jpg").FileSize);
+                Assert.Equal(guid, test.FileRow("sea.jpg").Guid);
+                Assert.DoesNotContain(test.Query(entities => entities.Folder.ToList()), folder => folder.FolderName.EndsWith("\\Beach\\", StringComparison.Ordinal));
+            }
+        }
+
+        [Fact]
+        public void RemovableScanTakesTheWhitelistFirstSkipsTheBlacklistAndCountsProgress()
+        {
+            using (var test = new TestLibrary())
+            {
+                test.Picture("Other/o.jpg");
+                test.Picture("Wanted/w.jpg");
+                test.Picture("Banned/b.jpg");
+                test.Picture("top.jpg");
+                FileScannerTask.Whitelist.Add("Wanted");
+                FileScannerTask.Backlist.Add("Ban");
+                int progress = 0;
+                EventHandler<EventArgs> counter = (sender, e) => progress++;
+                FileScannerTask.FileScannerProgressChanged += counter;
+                try
+                {
+                    test.Scan(true);
+                }
+                finally
+                {
+                    FileScannerTask.FileScannerProgressChanged -= counter;
+                }
+
+                var folders = test.Query(entities => entities.Folder.OrderBy(folder => folder.PKFolder).Select(folder => folder.FolderName).ToList());
+                Assert.EndsWith("\\Wanted\\", folders.First());
+                Assert.Equal(3, folders.Count);
+                Assert.Null(test.FileRow("b.jpg"));
+                Assert.Equal(3, test.Files().Count);
+                Assert.Equal(3, FileScannerTask.ProcessedCount);
+                Assert.True(progress > 0);
+            }
+        }
     }
 }
