@@ -22,15 +22,12 @@ namespace Ellemex.Framework.SmmBasics
             }
 
             this.uri = uri;
-            IsFolder = isFolder;
         }
 
         public MediaPath(VolumeDescriptor volume, string windowsPath, bool isFolder)
             : this(new Uri("file://" + windowsPath.Replace('\\', '/')), isFolder)
         {
         }
-
-        public bool IsFolder { get; private set; }
 
         public static MediaPath CreateFromWindowsPath(VolumeDescriptor volume, string windowsPath, bool isFolder)
         {
@@ -49,11 +46,6 @@ namespace Ellemex.Framework.SmmBasics
         public Uri FindUri()
         {
             return uri;
-        }
-
-        public override string ToString()
-        {
-            return uri.ToString();
         }
     }
 
@@ -77,9 +69,5 @@ namespace Ellemex.Framework.SmmBasics
 
     public class SmmException : Exception
     {
-        public SmmException(string message)
-            : base(message)
-        {
-        }
     }
 }

@@ -36,17 +36,6 @@ namespace Ellemex.Framework.SmmBasics
             }
         }
 
-        public bool IsIdle
-        {
-            get
-            {
-                lock (sync)
-                {
-                    return tasks.Count == 0;
-                }
-            }
-        }
-
         /// <summary>
         /// Waits until no task is left; false when the timeout passed first.
         /// </summary>

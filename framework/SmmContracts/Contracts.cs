@@ -147,7 +147,6 @@ namespace Ellemex.Framework.SmmContracts.MediaLibrary
             MediaObjectId = mediaObjectId;
             ModificationTime = modificationTime;
             ThumbnailSizes = thumbnailSizes;
-            GmdsUpdate = gmdsUpdate;
             ExtractionMode = extractionMode;
         }
 
@@ -156,8 +155,6 @@ namespace Ellemex.Framework.SmmContracts.MediaLibrary
         public DateTime ModificationTime { get; private set; }
 
         public IEnumerable<ThumbnailSize> ThumbnailSizes { get; private set; }
-
-        public GmdsUpdate GmdsUpdate { get; private set; }
 
         public ThumbnailExtraction ExtractionMode { get; private set; }
 
