@@ -234,6 +234,7 @@ namespace Ellemex.MediaLibrary.SmmComponents
             {
                 index.Remove(mediaObjectId.ToString());
             }
+            SaveIndex();
         }
 
         internal void SaveIndex()

@@ -15,7 +15,7 @@ namespace Ellemex.Framework.MediaLibrary
     {
         private readonly Uri uri;
 
-        public MetadataProvider(Uri uri, bool readTimes)
+        public MetadataProvider(Uri uri, bool flag)
         {
             this.uri = uri;
             var fileInfo = new FileInfo(uri.LocalPath);
@@ -35,9 +35,9 @@ namespace Ellemex.Framework.MediaLibrary
             return new MetadataProvider(uri, true);
         }
 
-        public static MetadataProvider Create(Uri uri, bool readTimes, bool flag, LibraryAdapter libraryAdapter)
+        public static MetadataProvider Create(Uri uri, bool flag1, bool flag2, LibraryAdapter libraryAdapter)
         {
-            return new MetadataProvider(uri, readTimes);
+            return new MetadataProvider(uri, flag1);
         }
 
         /// <summary>

@@ -76,7 +76,7 @@ namespace Ellemex.Framework.MediaLibrary.FolderManagement
             folders.RemoveAll(folder => folder.FKDrive == drive.PKDrive && folder.Path == Normalize(folderPath));
         }
 
-        public void SaveChanges(bool validate)
+        public void SaveChanges(bool flag)
         {
             using (var stream = System.IO.File.Create(path))
             {
