@@ -256,7 +256,7 @@ namespace Ellemex.FileScannerLib
                     UpdateMediaLibrary();
                     activeSubTask = QueryFiles;
                 }
-                else if (hasIOException)
+                else if (hasIOException || !nextItems.IsNullOrEmpty())
                 {
                     itemsProcessed = new List<ExtractionInfo>(chunkSize);
                     activeSubTask = QueryFiles;

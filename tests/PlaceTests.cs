@@ -74,6 +74,13 @@ namespace Ellemex.FileScannerLib.Tests
                 Assert.Equal(new[] { "sydney" }, FilesOf(test, "Sydney"));
                 Assert.Equal(2, test.Query(entities => entities.PlaceFile.Count(placeFile => placeFile.IsMaster)));
                 Assert.All(test.Files(), file => Assert.True(file.IsPlaceAnalyzed));
+
+                // a master file that is analysed again, with no other file near it, keeps its place
+                test.Library.Invoke(library => library.Entities.File.Single(file => file.FileName == "sydney").IsPlaceAnalyzed = false, DispatcherPriority.Normal);
+                test.Run(new PlaceAnalyzeTask(test.Library, 3));
+                Assert.True(test.FileRow("sydney.jpg").IsPlaceAnalyzed);
+                Assert.Equal(new[] { "sydney" }, FilesOf(test, "Sydney"));
+                Assert.Equal(2, test.Query(entities => entities.Place.Count()));
             }
         }
 
@@ -128,6 +135,11 @@ namespace Ellemex.FileScannerLib.Tests
 
                 Assert.False(test.FileRow("berlin.jpg").IsPlaceAnalyzed);
                 Assert.Empty(test.Query(entities => entities.Place.ToList()));
+
+                // a server setting that is no uri ends the task
+                PlaceAnalyzeTask.OSMNominatimServer = url.Substring("http://".Length);
+                test.Run(new PlaceAnalyzeTask(test.Library, 3));
+                Assert.False(test.FileRow("berlin.jpg").IsPlaceAnalyzed);
             }
         }
 

@@ -42,6 +42,23 @@ namespace Ellemex.FileScannerLib.Tests
         }
 
         [Fact]
+        public void AChunkOfFilesWithoutMediaObjectIdsIsPassedOver()
+        {
+            using (var test = new TestLibrary())
+            {
+                test.Picture("a/old.jpg");
+                test.Picture("b/new.jpg");
+                test.Scan();
+                test.Library.Invoke(library => library.Entities.Folder.Single(folder => folder.FolderName.EndsWith("\\a\\", StringComparison.Ordinal)).MediaObjectFolderId = 0, DispatcherPriority.Normal);
+
+                test.Run(new ThumbnailExtractionTask(test.Library, new LocalFileSystem(), 1, false));
+
+                Assert.Equal(ThumbnailState.NoThumbnail, test.FileRow("old.jpg").ThumbnailState);
+                Assert.Equal(ThumbnailState.Available, test.FileRow("new.jpg").ThumbnailState);
+            }
+        }
+
+        [Fact]
         public void AHigherTaskSuspendsTheThumbnailTaskWhichThenGoesOn()
         {
             using (var test = new TestLibrary())
@@ -122,6 +139,9 @@ namespace Ellemex.FileScannerLib.Tests
             using (var test = new TestLibrary())
             {
                 test.Picture("sea.jpg");
+                // the name of this song's thumbnails is too long for the file system, so they cannot be deleted
+                string song = new string('s', 246) + ".wav";
+                test.Bytes(song, 3000);
                 test.Scan();
                 test.Run(new ThumbnailExtractionTask(test.Library, new LocalFileSystem(), 8, false));
                 Assert.NotNull(SizeOf(test, "sea.jpg", ThumbnailSize.Large));
@@ -129,6 +149,7 @@ namespace Ellemex.FileScannerLib.Tests
                 test.Run(new ResetThumbnailStateTask(test.Library));
 
                 Assert.Equal(ThumbnailState.Unavailable, test.FileRow("sea.jpg").ThumbnailState);
+                Assert.Equal(ThumbnailState.Unknown, test.FileRow(song).ThumbnailState);
                 Assert.Null(SizeOf(test, "sea.jpg", ThumbnailSize.Large));
                 test.Run(new ThumbnailExtractionTask(test.Library, new LocalFileSystem(), 8, false));
                 Assert.NotNull(SizeOf(test, "sea.jpg", ThumbnailSize.Large));

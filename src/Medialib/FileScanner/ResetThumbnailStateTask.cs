@@ -62,6 +62,8 @@ namespace Ellemex.FileScannerLib
         #region QueryItems
 
         IEnumerator<File> processEnumerator;
+        // the files whose thumbnails could not be deleted, which are not asked for again
+        readonly List<long> failedFileKeys = new List<long>();
         private void QueryItems()
         {
             var videoMediaString = MediaKind.Video.ToString();
@@ -69,7 +71,7 @@ namespace Ellemex.FileScannerLib
             {
                 // The older Files mustbe Query-All, since we cannot make sure there didnt any Thumbnail
                 var query = from file in mediaLibrary.Entities.File.Expand(file => file.Folder.Drive)
-                            where (file.ThumbnailState > ThumbnailState.Available || file.MediaType != videoMediaString) && file.ThumbnailState != ThumbnailState.Unavailable
+                            where (file.ThumbnailState > ThumbnailState.Available || file.MediaType != videoMediaString) && file.ThumbnailState != ThumbnailState.Unavailable && !failedFileKeys.Contains(file.PKFile)
                             select new { file, file.Folder, file.Folder.Drive };
 
                 return query.Take(queryChunkSize).ToList();
@@ -111,6 +113,7 @@ namespace Ellemex.FileScannerLib
                         catch (Exception exc)
                         {
                             MHStackTrace.Instance.Trace(exc);
+                            failedFileKeys.Add(entity.PKFile);
                         }
                     }
 

@@ -81,6 +81,7 @@ namespace Ellemex.FileScannerLib
             catch (Exception e)
             {
                 MHStackTrace.Instance.Trace(e);
+                activeSubTask = null;
             }
 
             return (activeSubTask != null);
@@ -309,7 +310,7 @@ namespace Ellemex.FileScannerLib
                                         temPlace.AddFile(file.PKFile);
                                     }
 
-                                    detectedFiles.Add(file, temPlace);
+                                    detectedFiles[file] = temPlace;
                                 }
                                 else
                                 {
@@ -339,7 +340,7 @@ namespace Ellemex.FileScannerLib
                                                 }
 
                                                 allPlaces.Add(newPlace);
-                                                detectedFiles.Add(file, newPlace);
+                                                detectedFiles[file] = newPlace;
 
                                             }
                                         }
@@ -357,7 +358,7 @@ namespace Ellemex.FileScannerLib
                             }
                             else
                             {
-                                detectedFiles.Add(file, null);
+                                detectedFiles[file] = null;
                                 if(foundPlaceFile != null)
                                 {
                                     //cannot find a valid place to add the file, delete it.
