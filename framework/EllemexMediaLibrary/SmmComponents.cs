@@ -202,7 +202,7 @@ namespace Ellemex.MediaLibrary.SmmComponents
             {
                 // System.Drawing cannot decode the file
                 MHStackTrace.Instance.Trace(ex);
-                paths.ForEach(System.IO.File.Delete);
+                paths.Where(System.IO.File.Exists).ToList().ForEach(System.IO.File.Delete);
                 query.Course = GtnpCourse.WasNotCreatedExtractorFailed;
                 return false;
             }
@@ -228,7 +228,12 @@ namespace Ellemex.MediaLibrary.SmmComponents
         {
             foreach (ThumbnailSize size in new[] { ThumbnailSize.Small, ThumbnailSize.Large })
             {
-                System.IO.File.Delete(GetPath(mediaObjectId, size));
+                string path = GetPath(mediaObjectId, size);
+                // a folder that never had thumbnails has nothing to delete
+                if (System.IO.Directory.Exists(Path.GetDirectoryName(path)))
+                {
+                    System.IO.File.Delete(path);
+                }
             }
             lock (index)
             {

@@ -25,7 +25,7 @@ namespace Ellemex.Framework.SmmBasics
         }
 
         public MediaPath(VolumeDescriptor volume, string windowsPath, bool isFolder)
-            : this(new Uri("file://" + windowsPath.Replace('\\', '/')), isFolder)
+            : this(new Uri("file:///" + windowsPath.Replace('\\', '/').TrimStart('/')), isFolder)
         {
         }
 
