@@ -51,6 +51,7 @@ namespace Ellemex.FileScannerLib
             catch (Exception exception)
             {
                 MHStackTrace.Instance.Trace(exception);
+                activeSubTask = null;
             }
             return activeSubTask != null;
         }

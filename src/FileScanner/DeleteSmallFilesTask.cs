@@ -53,6 +53,7 @@ namespace Ellemex.FileScannerLib
             catch (System.Exception ex)
             {
                 MHStackTrace.Instance.Trace(ex);
+                activeSubTask = null;
             }
 
             return activeSubTask != null;

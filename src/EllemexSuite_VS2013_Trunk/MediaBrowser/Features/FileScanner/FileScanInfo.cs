@@ -203,7 +203,7 @@ namespace Ellemex.FileScannerLib
                             this.ThumbnailState = this.CreateThumbnail(this.MediaObjectId, Ellemex.MediaLibrary.FileExtensions.GetThumbnailExtractionMode(this.FileInfo.Uri));
                         }
 
-                        if (this.GetMetadata().MediaKind == MediaKind.Audio && this.ThumbnailState == ThumbnailState.CoverArtRequested)
+                        if (this.GetMetadata() != null && this.GetMetadata().MediaKind == MediaKind.Audio && this.ThumbnailState == ThumbnailState.CoverArtRequested)
                         {
                             IList<IPropertyKey> keys = new List<IPropertyKey>();
                             keys.Add(PropertyKeyFactory.CreateFromCustomKey("GracenoteCover"));

@@ -37,7 +37,7 @@ namespace Ellemex.FileScannerLib
         /// Processes a chunk of information. Is called internally by the task engine.
         /// </summary>
         /// <returns>True if caller needs more iteration, False otherwise.</returns>
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes", Justification = "logging only")]
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes", Justification = "logged, and the task aborted")]
         protected override bool ProcessChunk()
         {
             try
@@ -50,6 +50,7 @@ namespace Ellemex.FileScannerLib
             catch (Exception ex)
             {
                 MHStackTrace.Instance.Trace(ex);
+                this.Abort();
             }
 
             return this.ActiveStep != null;
