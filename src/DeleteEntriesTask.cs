@@ -38,8 +38,8 @@ namespace Ellemex.FileScannerLib
 
                 try
                 {
-                    AddRemoveFileTasks(mediaLibrary, fileUpdateInfos);
-                    AddRemoveFolderTasks(mediaLibrary, fileUpdateInfos);
+                    DeleteFileEntries(mediaLibrary, fileUpdateInfos);
+                    DeleteFolderEntries(mediaLibrary, fileUpdateInfos);
 
                     mediaLibrary.Save(true);
                 }
@@ -51,7 +51,7 @@ namespace Ellemex.FileScannerLib
             }, System.Windows.Threading.DispatcherPriority.Normal);
         }
 
-        private void AddRemoveFolderTasks(Ellemex.Framework.MediaLibrary.MediaLibrary mediaLibrary, IList<FileUpdateInfo> fileUpdateInfos)
+        private void DeleteFolderEntries(Ellemex.Framework.MediaLibrary.MediaLibrary mediaLibrary, IList<FileUpdateInfo> fileUpdateInfos)
         {
             foreach (var fileInfo in fileUpdateInfos)
             {
@@ -75,21 +75,21 @@ namespace Ellemex.FileScannerLib
             }
         }
 
-        private void AddRemoveFileTasks(Ellemex.Framework.MediaLibrary.MediaLibrary mediaLibrary, IList<FileUpdateInfo> fileUpdateInfos)
+        private void DeleteFileEntries(Ellemex.Framework.MediaLibrary.MediaLibrary mediaLibrary, IList<FileUpdateInfo> fileUpdateInfos)
         {
-            var folderNames = fileUpdateInfos.GroupBy(fileInfo =>
+            var filesByFolder = fileUpdateInfos.GroupBy(fileInfo =>
                 LibraryPathHelper.GetFolderNamePart(this.Drive.DriveName, FileSystem.GetDirectoryName (fileInfo.FileUri)));
 
-            foreach (var folderName in folderNames)
+            foreach (var files in filesByFolder)
             {
-                string key = folderName.Key;
+                string key = files.Key;
                 var folder = this.Drive.GetFolder(key);
                 
                 if (folder != null)
                 {
                     var deletedFiles = new List<File>();
 
-                    foreach (var file in folderName)
+                    foreach (var file in files)
                     {
                         var deletedFile = folder.GetFile(file.FileUri);
                         if (deletedFile != null)

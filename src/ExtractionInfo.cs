@@ -31,7 +31,7 @@ namespace Ellemex.FileScannerLib
 
         public long MediaItemFolderId { get; set; }
         
-        public bool IsLocallyAvailable { get; set; }
+        public bool IsNamePlain { get; set; }
 
         public DateTime ModificationTime {get; set; }
 
@@ -70,7 +70,7 @@ namespace Ellemex.FileScannerLib
             }
 
             var windowsBaseName = FileName + Extension;
-            if (!IsLocallyAvailable)
+            if (!IsNamePlain)
             {
                 try
                 {

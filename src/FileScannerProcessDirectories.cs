@@ -477,9 +477,9 @@ namespace Ellemex.FileScannerLib
                                 var mediaPath = new MediaPath(fileInfo.FileInfo.Uri, false);
 
                                 
-                                    var imdg = Ellemex.MediaLibrary.SmmComponents.GlobalMetadataProvider.GetMetadata(mediaPath, keys,
+                                    var objectMetadata = Ellemex.MediaLibrary.SmmComponents.GlobalMetadataProvider.GetMetadata(mediaPath, keys,
                         fileEntity.FileModificationTime.ToUniversalTime(), GmdsUpdate.None);
-                                    if (imdg!=null && imdg.GeneralMetadata!=null && imdg.GeneralMetadata.HasProperty(keys[0]))
+                                    if (objectMetadata!=null && objectMetadata.GeneralMetadata!=null && objectMetadata.GeneralMetadata.HasProperty(keys[0]))
                                     {
                                         fileEntity.ThumbnailState = Ellemex.Framework.MediaLibrary.ThumbnailState.FileContained;
                                     }

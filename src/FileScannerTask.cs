@@ -301,9 +301,9 @@ namespace Ellemex.FileScannerLib
                     metaDataWatcher.Stop();
                     processDirectoriesSubTask.Dispose();
                     processDirectoriesSubTask = null;
-                    var filesInDirectorys = from directory in this.scannedDirectories where directory.FolderEntity != null && directory.FolderName != null
+                    var scannedFolderNames = from directory in this.scannedDirectories where directory.FolderEntity != null && directory.FolderName != null
                                             select directory.FolderName;
-                    allScannedFolderNames.UnionWith(filesInDirectorys);
+                    allScannedFolderNames.UnionWith(scannedFolderNames);
                     this.scannedDirectories = new List<DirectoryScanInfo>();
                     this.numberOfFilesToProcess = 0;
                     this.activeSubtask = this.ScanFolders;

@@ -83,9 +83,9 @@ namespace Ellemex.FileScannerLib {
         public static void StopTagUpgrade() {
             lock(ActiveTasks) {
                 foreach(var task in ActiveTasks) {
-                    var tags = task as TagUpgradeTask;
-                    if(tags != null) {
-                        tags.Abort();
+                    var tagUpgradeTask = task as TagUpgradeTask;
+                    if(tagUpgradeTask != null) {
+                        tagUpgradeTask.Abort();
                     }
                 }
             }

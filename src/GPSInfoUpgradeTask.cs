@@ -91,14 +91,14 @@ namespace Ellemex.FileScannerLib {
                             file.MediaKind == MediaKind.Video) {
 							var metaData = GetMetaData(file);
                             if(metaData != null) {
-                                //longtitude
-                                var longtitude = metaData.GeneralMetadata.TryGetObject(PropertyKeyFactory.Create(PredefinedPropertyKey.ExifGPSLongitude));
-                                if(longtitude != null) {
+                                //longitude
+                                var longitude = metaData.GeneralMetadata.TryGetObject(PropertyKeyFactory.Create(PredefinedPropertyKey.ExifGPSLongitude));
+                                if(longitude != null) {
                                     var longRef = metaData.GeneralMetadata.TryGetObject(PropertyKeyFactory.Create(PredefinedPropertyKey.ExifGPSLongitudeRef)) as String;
                                     if(!String.IsNullOrEmpty(longRef) && String.Compare(longRef, "W", StringComparison.OrdinalIgnoreCase) == 0) {
-                                        file.Longitude = -(Double)longtitude;
+                                        file.Longitude = -(Double)longitude;
                                     } else {
-                                        file.Longitude = (Double)longtitude;
+                                        file.Longitude = (Double)longitude;
                                     }
                                 }
                                 //latitude

@@ -521,7 +521,7 @@ namespace Ellemex.FileScannerLib
         
         private bool MatchedPlace(double longitude, double latitude, long fileKey, ref Place place )
         {
-            bool macthed = false;
+            bool matched = false;
             double distance = this.placeMatchParameter;
 
             foreach (KeyValuePair<File, Place> pair in detectedFiles)
@@ -534,11 +534,11 @@ namespace Ellemex.FileScannerLib
                     {
                         place = pair.Value;
                         distance = tempDistance;
-                        macthed = true;
+                        matched = true;
                     }
                 }
             }
-            return macthed;
+            return matched;
         }
 
         private static double rad(double d)

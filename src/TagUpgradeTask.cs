@@ -47,11 +47,11 @@ namespace Ellemex.FileScannerLib
                 LibraryAdapter.Invoke(
                     mediaLibrary =>
                     {
-                        var fileEntities = mediaLibrary.Entities;
+                        var entities = mediaLibrary.Entities;
                         if (this.files == null)
                         {
                             var joinFolder =
-                                fileEntities.File.Join(fileEntities.Folder, file => file.FKFolder,
+                                entities.File.Join(entities.Folder, file => file.FKFolder,
                                                        folder => folder.PKFolder, (file, folder) => file).
                                     ToList();
 
@@ -59,7 +59,7 @@ namespace Ellemex.FileScannerLib
                             this.files = joinFolder.Where(file => FolderTagExtensions.MediaKindStrings.Contains(file.MediaKindString)).OrderBy(file => file.FKFolder).ToList();
                         }
 
-                        var parsedFileTags = fileEntities.FileTag2
+                        var parsedFileTags = entities.FileTag2
                             .Where(item => item.KeyType == RefColumnType.File && item.PrimaryKey > 0)
                             .Select(item => item.PrimaryKey).ToList();
                         filesToProcess =

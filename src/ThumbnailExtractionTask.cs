@@ -27,7 +27,7 @@ namespace Ellemex.FileScannerLib
         MulticoreWorkerSet<ExtractionInfo> multicoreWorkerSet;
         IEnumerable<ExtractionInfo> allFiles;
         IEnumerable<ExtractionInfo> allVideos;
-        IEnumerable<ExtractionInfo> allPhotoesAndMusics;
+        IEnumerable<ExtractionInfo> allPhotosAndMusic;
         List<ExtractionInfo> nextItems;
         readonly Stopwatch thumbnailWatcher = new Stopwatch();
         bool isMulticoreSupport;
@@ -47,7 +47,7 @@ namespace Ellemex.FileScannerLib
                     Extension = file.Extension,
                     Guid = file.Guid,
                     MediaItemFolderId = file.Folder.MediaObjectFolderId,
-                    IsLocallyAvailable = isNamePlain,
+                    IsNamePlain = isNamePlain,
                     ModificationTime = file.FileModificationTime,
                     ThumbnailState = file.ThumbnailState,
                 };
@@ -150,11 +150,11 @@ namespace Ellemex.FileScannerLib
                     ProcessedCount = 0;
                 }
 
-                allPhotoesAndMusics = allFiles.Where(item => item.File.MediaKind != MediaKind.Video);
+                allPhotosAndMusic = allFiles.Where(item => item.File.MediaKind != MediaKind.Video);
                 allVideos = allFiles.Where(item => item.File.MediaKind == MediaKind.Video);
-                if (!allPhotoesAndMusics.IsNullOrEmpty())
+                if (!allPhotosAndMusic.IsNullOrEmpty())
                 {
-                    nextItems = allPhotoesAndMusics.OfType<ExtractionInfo>().ToList();
+                    nextItems = allPhotosAndMusic.OfType<ExtractionInfo>().ToList();
                     isVideo = false;
                 }
                 else
@@ -428,7 +428,7 @@ namespace Ellemex.FileScannerLib
         void self_StateChanged(object sender, TaskStateChangedEventArgs e)
         {
             var thumbnailExtractionWorkerSet = multicoreWorkerSet;
-            if (e.TaskState == TaskSate.Running)
+            if (e.TaskState == TaskState.Running)
             {
                 if (activeSubTask == ExtractThumbnails)
                 {
@@ -447,7 +447,7 @@ namespace Ellemex.FileScannerLib
                 return;
             }
 
-            if (e.TaskState == TaskSate.Suspended)
+            if (e.TaskState == TaskState.Suspended)
             {
                 if (activeSubTask == ExtractThumbnails)
                 {

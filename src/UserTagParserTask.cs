@@ -39,18 +39,18 @@ namespace Ellemex.FileScannerLib
                 {
                     if (allFilesToProcess == null)
                     {
-                        var fileEntities = mediaLibrary.Entities;
+                        var entities = mediaLibrary.Entities;
                         var joinFolder =
-                            fileEntities.File.Join(fileEntities.Folder, file => file.FKFolder,
+                            entities.File.Join(entities.Folder, file => file.FKFolder,
                                                    folder => folder.PKFolder, (file, folder) => file).
                                 ToList();
 
-                        var notParcedFileTags = mediaLibrary.Entities.FileTag2
+                        var notParsedFileTags = mediaLibrary.Entities.FileTag2
                                 .Where(item => item.KeyType == RefColumnType.File && item.PrimaryKey > 0 && !item.IsUserTagParsed)
                                 .Select(item => item.PrimaryKey).ToList();
                         allFilesToProcess = joinFolder.Where(file => FolderTagExtensions.MediaKindStrings.Contains(file.MediaKindString)
                             && !failedFiles.Any(item => item.PKFile == file.PKFile)
-                            && notParcedFileTags.Contains(file.PKFile))
+                            && notParsedFileTags.Contains(file.PKFile))
                             .OrderBy(file => file.FKFolder)
                             .ToList();
 
@@ -134,17 +134,17 @@ namespace Ellemex.FileScannerLib
             if (filesGroup == null)
                 return null;
 
-            var filetags = new List<KeyValuePair<File, IObjectMetadata>>();
+            var filesMetadata = new List<KeyValuePair<File, IObjectMetadata>>();
             foreach (var file in filesGroup)
             {
                 IObjectMetadata objectMetadata = GetMetaData(file);
 
                 if (file != null && objectMetadata != null)
                 {
-                    filetags.Add(new KeyValuePair<File, IObjectMetadata>(file, objectMetadata));                                   
+                    filesMetadata.Add(new KeyValuePair<File, IObjectMetadata>(file, objectMetadata));                                   
                 }
             }
-            return filetags;
+            return filesMetadata;
         }
 
         protected override void Dispose(bool disposing)

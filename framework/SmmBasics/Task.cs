@@ -18,7 +18,7 @@ namespace Ellemex.Framework.SmmBasics
         ExtractThumbnails,
     }
 
-    public enum TaskSate
+    public enum TaskState
     {
         Running,
         Suspended,
@@ -36,12 +36,12 @@ namespace Ellemex.Framework.SmmBasics
 
     public class TaskStateChangedEventArgs : EventArgs
     {
-        public TaskStateChangedEventArgs(TaskSate taskState)
+        public TaskStateChangedEventArgs(TaskState taskState)
         {
             TaskState = taskState;
         }
 
-        public TaskSate TaskState { get; private set; }
+        public TaskState TaskState { get; private set; }
     }
 
     /// <summary>
@@ -109,9 +109,9 @@ namespace Ellemex.Framework.SmmBasics
             Dispose();
         }
 
-        internal void ChangeState(TaskSate state)
+        internal void ChangeState(TaskState state)
         {
-            IsSuspended = state == TaskSate.Suspended;
+            IsSuspended = state == TaskState.Suspended;
             var stateChanged = StateChanged;
             if (stateChanged != null)
             {

@@ -74,11 +74,11 @@ namespace Ellemex.Framework.SmmBasics
 
                 if (current != null && current != task)
                 {
-                    current.ChangeState(TaskSate.Suspended);
+                    current.ChangeState(TaskState.Suspended);
                 }
                 if (task.IsSuspended)
                 {
-                    task.ChangeState(TaskSate.Running);
+                    task.ChangeState(TaskState.Running);
                 }
                 current = task;
 
