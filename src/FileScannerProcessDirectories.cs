@@ -438,8 +438,7 @@ namespace Ellemex.FileScannerLib
                                 if (!string.IsNullOrEmpty(fileName))
                                 {
                                     string fileExtension = LibraryPathHelper.GetExtensionPart(fileInfoPart.Uri);
-                                    long fileFKFolder = folder.PKFolder;
-                                    fileEntity = Framework.MediaLibrary.File.CreateFile(0, fileFKFolder, fileName, fileExtension, fileInfoPart.Length,
+                                    fileEntity = Framework.MediaLibrary.File.CreateFile(0, folder.PKFolder, fileName, fileExtension, fileInfoPart.Length,
                                         fileInfoPart.LastWriteTimeUtc, fileInfoPart.CreationTimeUtc, metadata.MediaKind.ToString(), this.fileSystem.GetLocalizedFolderName(owner.DirectoryInfo.Uri), Guid.NewGuid().ToString(), DateTime.UtcNow);
                                     fileEntity.Folder = folder;
                                     fileEntity.Title = fileName;

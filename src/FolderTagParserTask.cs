@@ -55,7 +55,7 @@ namespace Ellemex.FileScannerLib
                                                     (file, folder) => file).ToList();
                     var notParsedFileTags =
                         mediaLibrary.Entities.FileTag2.Where(
-                            item => item.KeyType == 0 && item.PrimaryKey > 0 &&
+                            item => item.KeyType == RefColumnType.File && item.PrimaryKey > 0 &&
                                                             (!item.IsFolderTagParsed.HasValue || !item.IsFolderTagParsed.Value)).Select(item => item.PrimaryKey).ToList();
                     filesToProcess =
                         files.Where(file => FolderTagExtensions.MediaKindStrings.Contains(file.MediaKindString))

@@ -42,17 +42,14 @@ namespace Ellemex.FileScannerLib {
 			// будем запрашивать файлы по сегментам
 			LibraryAdapter.Invoke(
 				delegate(MediaLibrary mediaLibrary) {
-					List<File> unsortedAllFilesToProcess = null;
 					if (allFilesToProcess == null) {
-						unsortedAllFilesToProcess = mediaLibrary.Entities.File.ToList();
-
-						allFilesToProcess = unsortedAllFilesToProcess
+						allFilesToProcess = mediaLibrary.Entities.File.ToList()
 									.Where(file => 
 										(!file.StateInternal.HasValue || (file.StateInternal.HasValue && (file.StateInternal & 192) == 0)))
 									.OrderBy(file => file.PKFile)
 									.ToList();
 
-						nextItems = allFilesToProcess.OfType<File>().ToList();
+						nextItems = allFilesToProcess.ToList();
 					}
 				}, DispatcherPriority.Normal);
 

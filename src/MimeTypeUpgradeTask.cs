@@ -43,11 +43,10 @@ using Ellemex.Library.Extensions;
             LibraryAdapter.Invoke(
                 delegate(MediaLibrary mediaLibrary) {
                     if (allFilesToProcess == null) {                        
-                        var tempAllFilesToProcess = mediaLibrary.Entities.File.ToList();
-                        allFilesToProcess = tempAllFilesToProcess.Where(file => String.IsNullOrEmpty(file.MimeType))
+                        allFilesToProcess = mediaLibrary.Entities.File.ToList().Where(file => String.IsNullOrEmpty(file.MimeType))
                             .OrderBy(file => file.PKFile).ToList();
 
-                        nextItems = allFilesToProcess.OfType<File>().ToList();
+                        nextItems = allFilesToProcess.ToList();
                     }
                 }, DispatcherPriority.Normal);
 
@@ -84,8 +83,7 @@ using Ellemex.Library.Extensions;
                         if(metaData != null) {
                             var mimeType = metaData.GeneralMetadata.TryGetObject(PropertyKeyFactory.Create(PredefinedPropertyKey.MimeType));
                             if(mimeType != null) {
-                                String mime = (String)mimeType;
-                                file.MimeType = mime;
+                                file.MimeType = (String)mimeType;
                             }
                         }
                     }

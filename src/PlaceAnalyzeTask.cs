@@ -288,8 +288,7 @@ namespace Ellemex.FileScannerLib
                     }
                     else
                     {
-                        GPSPlace GPSPlace = null;
-                        GPSPlace = SearchPlace((double)file.Longitude, (double)file.Latitude);   //connect with server
+                        GPSPlace GPSPlace = SearchPlace((double)file.Longitude, (double)file.Latitude);   //connect with server
 
                         LibraryAdapter.Invoke((mediaLibrary) => 
                         {
@@ -325,8 +324,7 @@ namespace Ellemex.FileScannerLib
                                     {
                                         if (!string.IsNullOrEmpty(placeName))
                                         {
-                                            Place newPlace = null;
-                                            newPlace = Place.CreatePlace(mediaLibrary.Entities, GPSPlace.City, GPSPlace.County, GPSPlace.Region, GPSPlace.StateDistrict, GPSPlace.State, GPSPlace.Country, GPSPlace.CountryCode, placeName);
+                                            Place newPlace = Place.CreatePlace(mediaLibrary.Entities, GPSPlace.City, GPSPlace.County, GPSPlace.Region, GPSPlace.StateDistrict, GPSPlace.State, GPSPlace.Country, GPSPlace.CountryCode, placeName);
 
                                             if (newPlace != null)
                                             {

@@ -97,7 +97,7 @@ namespace Ellemex.FileScannerLib
                                     mediaLibrary.Entities.File.ToList().Where(f => fileKeys.Contains(f.PKFile)).Select(f => new PlaylistFileInfo() { File = f, AlbumName = album.Name }).ToList();
                                 playlistFileInfos.AddRange(playlistFileInfo);
                             }
-                            nextItems = playlistFileInfos.OfType<PlaylistFileInfo>().ToList();
+                            nextItems = playlistFileInfos.ToList();
                         }
 
                     },
@@ -181,7 +181,7 @@ namespace Ellemex.FileScannerLib
                     var folder = Framework.MediaLibrary.Folder.GetFolder(mediaLibrary.Entities, group.Key);
                     if (folder != null)
                     {
-                        if (!mediaLibrary.AddFolderTagToFiles(folder, @group, true))
+                        if (!mediaLibrary.AddFolderTagToFiles(folder, group, true))
                         {
 
                             failedFiles.AddRange(group);

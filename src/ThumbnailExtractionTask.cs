@@ -146,7 +146,7 @@ namespace Ellemex.FileScannerLib
 
                 if (Drive != null && !Drive.IsLocalDrive)
                 {
-                    TotalCount = allFiles.OfType<ExtractionInfo>().Count();
+                    TotalCount = allFiles.Count();
                     ProcessedCount = 0;
                 }
 
@@ -154,12 +154,12 @@ namespace Ellemex.FileScannerLib
                 allVideos = allFiles.Where(item => item.File.MediaKind == MediaKind.Video);
                 if (!allPhotosAndMusic.IsNullOrEmpty())
                 {
-                    nextItems = allPhotosAndMusic.OfType<ExtractionInfo>().ToList();
+                    nextItems = allPhotosAndMusic.ToList();
                     isVideo = false;
                 }
                 else
                 {
-                    nextItems = allVideos.OfType<ExtractionInfo>().ToList();
+                    nextItems = allVideos.ToList();
                     isVideo = true;
                 }
             }

@@ -298,7 +298,7 @@ namespace Ellemex.FileScannerLib
         if (x == null || y == null)
           return false;
 
-        return x.FileUri.AbsoluteUri == y.FileUri.AbsoluteUri; ;
+        return x.FileUri.AbsoluteUri == y.FileUri.AbsoluteUri;
       }
 
       public int GetHashCode(FileUpdateInfo x)

@@ -54,7 +54,7 @@ namespace Ellemex.FileScannerLib
                             .OrderBy(file => file.FKFolder)
                             .ToList();
 
-                        nextItems = allFilesToProcess.OfType<File>().ToList();
+                        nextItems = allFilesToProcess.ToList();
                     }
                 },
                 DispatcherPriority.Normal);
